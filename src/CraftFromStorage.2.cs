@@ -11,8 +11,6 @@ using System.IO;
 using System.Linq;
 using static CraftFromStorage.ChestAccess;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 
 

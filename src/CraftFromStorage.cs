@@ -58,7 +58,7 @@ namespace CraftFromStorage
             // Only MainKey is passed, so modifiers play no part: a shortcut is refused whenever
             // UseKey.IsBound accepts its main key.
             KeyCode usesKey = Settings.ChangeMaterialKey.Value.MainKey;
-            if (!UseKey.IsBound(usesKey))
+            if (!ValheimMods.Shared.Hotkeys.IsBoundToUse(usesKey))
             {
                 return false;
             }

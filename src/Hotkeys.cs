@@ -6,7 +6,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-namespace CraftFromStorage {
+namespace ValheimMods.Shared {
 	internal static class Hotkeys {
 		// modifiers a key combo can involve
 		private static readonly KeyCode[] ModifierKeys = {
