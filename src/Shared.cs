@@ -79,9 +79,10 @@ namespace ValheimMods.Shared
 
         private readonly MonoBehaviour m_owner;
         private readonly string m_label;
-        private string m_last;
-        private float m_lastAt;
-        private int m_repeats;
+        /// <summary>
+        /// Per exception text, when it was last logged and how often it came again since.
+        /// </summary>
+        private readonly Dictionary<string, (float At, int Repeats)> m_reported = new();
 
         public FrameGuard(MonoBehaviour owner, string label)
         {
@@ -92,16 +93,15 @@ namespace ValheimMods.Shared
         public void Report(Exception exception)
         {
             string text = exception.ToString();
-            if (text == m_last && Time.time - m_lastAt < RepeatAfter)
+            bool seen = m_reported.TryGetValue(text, out (float At, int Repeats) last);
+            if (seen && Time.time - last.At < RepeatAfter)
             {
-                m_repeats++;
+                m_reported[text] = (last.At, last.Repeats + 1);
                 return;
             }
             SafePatching.Log?.LogError(m_owner.GetType().Name + " (" + m_label + ") failed"
-                + (m_repeats > 0 ? " (" + m_repeats + " more times since the last report)" : "") + ": " + text);
-            m_last = text;
-            m_lastAt = Time.time;
-            m_repeats = 0;
+                + (last.Repeats > 0 ? " (" + last.Repeats + " more times since the last report)" : "") + ": " + text);
+            m_reported[text] = (Time.time, 0);
         }
     }
 }

@@ -78,7 +78,11 @@ namespace MultiUserChest
                     // The owner sends what the chest still holds of it, perhaps nothing.
                     Inventory from = request.Chest ? request.Chest.GetInventory() : null;
                     int give = from != null && from.ContainsItem(request.Item) ? Mathf.Min(request.Amount, request.Item.m_stack) : 0;
-                    if (give > 0 && request.Target.AddItem(request.Item, give, request.Slot.x, request.Slot.y)) from.RemoveItem(request.Item, give);
+                    if (give > 0)
+                        ZDOMan.RunAs(request.Chest.m_nview.GetZDO().GetOwner(), () =>
+                        {
+                            if (request.Target.AddItem(request.Item, give, request.Slot.x, request.Slot.y)) from.RemoveItem(request.Item, give);
+                        });
                 }
             }
         }

@@ -21,7 +21,8 @@ namespace Tests
     {
         private static readonly Dictionary<FieldInfo, object> s_initial = StaticFields().Where(f => !f.IsInitOnly).ToDictionary(f => f, f => f.GetValue(null));
 
-        public static Scene Load(bool muc = false, bool mucOld = false, bool epicLoot = false)
+        // beforePlugin runs on the emptied host, before anything is loaded.
+        public static Scene Load(bool muc = false, bool mucOld = false, bool epicLoot = false, Action beforePlugin = null)
         {
             foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).ToList()) UnityEngine.Object.Destroy(go);
             Chainloader.PluginInfos.Clear();
@@ -34,6 +35,7 @@ namespace Tests
                 else if (value is IList list && !list.IsFixedSize) list.Clear();
                 else value?.GetType().GetMethod("Clear", Type.EmptyTypes)?.Invoke(value, null);
             }
+            beforePlugin?.Invoke();
             return Scene.Load(Path.Combine(Path.GetTempPath(), "CraftFromStorage.Tests", Guid.NewGuid().ToString("N")), muc, mucOld, epicLoot);
         }
 
@@ -41,6 +43,17 @@ namespace Tests
             .Where(t => !t.Name.Contains('<') && !t.ContainsGenericParameters)
             .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             .Where(f => !f.IsLiteral);
+
+        // What the plugin logs to the console while the action runs.
+        public static string Output(Action action)
+        {
+            TextWriter console = System.Console.Out;
+            var output = new StringWriter();
+            System.Console.SetOut(output);
+            try { action(); }
+            finally { System.Console.SetOut(console); }
+            return output.ToString();
+        }
 
         public static string Read(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
     }
