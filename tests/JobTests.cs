@@ -354,7 +354,7 @@ namespace Tests
             Settings.CartsAndShips.Value = true;
             Assert.True(scene.Player.TryPlacePiece(scene.Piece));
             Assert.Equal(ZNet.LocalPlayer, unowned.m_nview.GetZDO().GetOwner());
-            Assert.Equal(2, scene.Chests.Sum(c => c.GetInventory().CountItems("$item_wood")) - 6);
+            Assert.Equal(new[] { 0, 3, 2, 3 }, scene.Chests.Select(c => c.GetInventory().CountItems("$item_wood")));
         }
 
         [Fact]
