@@ -17,7 +17,6 @@ console <command>       set <setting> <value>          wait <seconds>  help   qu
 
 bool muc = args.Contains("--muc") || args.Contains("--muc-old");
 Scene scene = Scene.Load(Directory.GetCurrentDirectory(), muc, args.Contains("--muc-old"), args.Contains("--epicloot"));
-Container openedByUs = null;
 string shownStatus = null, shownHover = null, shownMenu = null;
 long logRead = File.Exists(scene.LogPath) ? new FileInfo(scene.LogPath).Length : 0;
 System.Console.WriteLine("Loaded. Type `help` for the lines this takes.");
@@ -60,7 +59,7 @@ void Run(string[] w, string line)
             for (int i = 0; i < scene.Chests.Count; i++)
             {
                 Container c = scene.Chests[i];
-                long o = c ? c.m_nview.GetZDO().GetOwner() : -1;
+                long o = c.m_nview.GetZDO().GetOwner();
                 System.Console.WriteLine($"chest {i + 1}: {(o == ZNet.LocalPlayer ? "mine" : o == ZNet.OtherPlayer ? "other" : "nobody")}, {c.transform.position.x} m"
                     + (c.m_wagon ? ", cart" : "") + (c.IsInUse() ? ", open" : "") + ": " + Contents(c.GetInventory()));
             }
@@ -70,11 +69,10 @@ void Run(string[] w, string line)
             if (w.Length > 2 && w[2] == "other") { chest.SetInUse(true); break; }
             chest.RPC_RequestOpen(0, ZNet.LocalPlayer);
             InventoryGui.instance.m_visible = true;
-            InventoryGui.instance.m_currentContainer = openedByUs = chest;
+            InventoryGui.instance.m_currentContainer = chest;
             break;
         case "close":
-            if (openedByUs) openedByUs.SetInUse(false);
-            foreach (Container c in scene.Chests.Where(c => c)) c.SetInUse(false);
+            foreach (Container c in scene.Chests) c.SetInUse(false);
             InventoryGui.instance.m_visible = false;
             InventoryGui.instance.m_currentContainer = null;
             scene.Player.m_buildPiece = null;

@@ -55,6 +55,8 @@ namespace Tests
             return output.ToString();
         }
 
+        public static long Owner(Container chest) => chest.m_nview.GetZDO().GetOwner();
+
         public static string Read(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
     }
 }

@@ -86,7 +86,7 @@ namespace Tests
             scene.Craft();
             Assert.Contains("TopLeft: Crafted Club", scene.TakeMessages());
             Assert.Equal(4, chest.GetInventory().CountItems("$item_wood"));
-            Assert.Equal(ZNet.OtherPlayer, chest.m_nview.GetZDO().GetOwner());
+            Assert.Equal(ZNet.OtherPlayer, Host.Owner(chest));
 
             ZNet.instance.m_otherPlayerAnswers = false;
             scene.Put(chest.GetInventory(), "Wood", 6);
@@ -271,7 +271,7 @@ namespace Tests
             scene.Select("Club");
             scene.Wait(1.5f);
 
-            Assert.Equal(ZNet.LocalPlayer, theirs.m_nview.GetZDO().GetOwner());
+            Assert.Equal(ZNet.LocalPlayer, Host.Owner(theirs));
             Assert.Equal((1, 1), (ChestAccess.BorrowsSent, ChestAccess.BorrowsGranted));
 
             // The other player's client runs in this process too, so its hand-over counted as well.
@@ -279,7 +279,7 @@ namespace Tests
             Container mine = scene.AddChest(ZNet.LocalPlayer, 5);
             scene.OtherAsks(mine);
             scene.Frames(3);
-            Assert.Equal(ZNet.OtherPlayer, mine.m_nview.GetZDO().GetOwner());
+            Assert.Equal(ZNet.OtherPlayer, Host.Owner(mine));
             Assert.Equal(handed + 1, ChestAccess.HandedAway);
 
             ZNet.instance.m_otherPlayerAnswers = false;
@@ -353,7 +353,7 @@ namespace Tests
             Assert.False(scene.Player.TryPlacePiece(scene.Piece));
             Settings.CartsAndShips.Value = true;
             Assert.True(scene.Player.TryPlacePiece(scene.Piece));
-            Assert.Equal(ZNet.LocalPlayer, unowned.m_nview.GetZDO().GetOwner());
+            Assert.Equal(ZNet.LocalPlayer, Host.Owner(unowned));
             Assert.Equal(new[] { 0, 3, 2, 3 }, scene.Chests.Select(c => c.GetInventory().CountItems("$item_wood")));
         }
 

@@ -11,8 +11,6 @@ namespace Tests
 {
     public class RuleTests
     {
-        private static long Owner(Container chest) => chest.m_nview.GetZDO().GetOwner();
-
         [Fact]
         public void Name_lists_are_trimmed_and_toggle_ignoring_case()
         {
@@ -206,7 +204,7 @@ namespace Tests
             scene.OtherAsks(chest);
             scene.Frames(3);
 
-            Assert.Equal(granted ? ZNet.OtherPlayer : owner, Owner(chest));
+            Assert.Equal(granted ? ZNet.OtherPlayer : owner, Host.Owner(chest));
             Assert.Equal(granted ? 1 : 0, ChestAccess.HandedAway);
         }
 
@@ -218,16 +216,16 @@ namespace Tests
             scene.Put(chest.GetInventory(), "Wood", 5);
             ChestAccess.BorrowFor("$item_wood");
             scene.Frames(3);
-            Assert.Equal(ZNet.LocalPlayer, Owner(chest));
+            Assert.Equal(ZNet.LocalPlayer, Host.Owner(chest));
 
             scene.OtherAsks(chest);
             scene.Frames(3);
-            Assert.Equal(ZNet.LocalPlayer, Owner(chest));
+            Assert.Equal(ZNet.LocalPlayer, Host.Owner(chest));
 
             scene.Wait(30f);
             scene.OtherAsks(chest);
             scene.Frames(3);
-            Assert.Equal(ZNet.OtherPlayer, Owner(chest));
+            Assert.Equal(ZNet.OtherPlayer, Host.Owner(chest));
         }
 
         [Theory]
@@ -283,7 +281,7 @@ namespace Tests
             Assert.Equal(singlePlayer, StorageNetwork.Usable.Contains(chest));
             Assert.Equal(singlePlayer ? 0 : 1, StorageNetwork.SkippedNoOwner);
             Assert.Equal(singlePlayer, ChestAccess.PrepareOwned(chest));
-            Assert.Equal(singlePlayer ? ZNet.LocalPlayer : 0, Owner(chest));
+            Assert.Equal(singlePlayer ? ZNet.LocalPlayer : 0, Host.Owner(chest));
         }
 
         [Fact]
