@@ -26,8 +26,8 @@ namespace ValheimMods.Shared {
 			List<KeyCode> modifiers = k.Modifiers.ToList();
 			if (modifiers.Any(key => !ZInput.GetKey(key))) return false; // missing a required one
 			// Extra modifiers that are held but not listed reject the combo, so Ctrl+K never sets
-			// off a plain K binding.
-			return !ModifierKeys.Any(key => !modifiers.Contains(key) && ZInput.GetKey(key)); // unlisted extra
+			// off a plain K binding; the main key itself is no extra.
+			return !ModifierKeys.Any(key => key != k.MainKey && !modifiers.Contains(key) && ZInput.GetKey(key)); // unlisted extra
 		}
 
 		public static bool IsBoundToUse(KeyCode key) {
