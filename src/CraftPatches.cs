@@ -7,7 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Reflection.Emit;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;

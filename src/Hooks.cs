@@ -8,7 +8,6 @@
  */
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx.Configuration;
 using HarmonyLib;
 using ValheimMods.Shared;
 

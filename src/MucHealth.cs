@@ -12,7 +12,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using UnityEngine;
 
 namespace CraftFromStorage
 {

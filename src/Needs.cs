@@ -5,7 +5,6 @@
  * material is out of reach or the inventory lacks slots for items from other players' chests.
  */
 using System.Collections.Generic;
-using BepInEx.Configuration;
 
 namespace CraftFromStorage
 {

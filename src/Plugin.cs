@@ -6,8 +6,6 @@
  * summary from the storage network's counters.
  */
 using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 
 namespace CraftFromStorage

@@ -3,7 +3,6 @@
  * this session's borrow counters. With "audit" it sums item stacks across candidate chests and the
  * player's inventory.
  */
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
