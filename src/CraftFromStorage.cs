@@ -56,9 +56,9 @@ namespace CraftFromStorage
         private static bool RejectIfUseKey()
         {
             // Only MainKey is passed, so modifiers play no part: a shortcut is refused whenever
-            // UseKey.IsBound accepts its main key.
-            KeyCode usesKey = Settings.ChangeMaterialKey.Value.MainKey;
-            if (!ValheimMods.Shared.Hotkeys.IsBoundToUse(usesKey))
+            // Hotkeys.IsBoundToUse accepts its main key.
+            KeyCode key = Settings.ChangeMaterialKey.Value.MainKey;
+            if (!ValheimMods.Shared.Hotkeys.IsBoundToUse(key))
             {
                 return false;
             }
@@ -66,7 +66,7 @@ namespace CraftFromStorage
             // Writing Value fires SettingChanged, which sets m_checkChangeKey again through the
             // handler added in Awake.
             Settings.ChangeMaterialKey.Value = KeyboardShortcut.Empty;
-            string message = $"Change material key can't be your Use key ({usesKey}); it's back to Alt Place + Use";
+            string message = $"Change material key can't be your Use key ({key}); it's back to Alt Place + Use";
             StorageLog.Warning(message);
             // The warning is logged even before a local player exists; only the on-screen message
             // needs one.
@@ -201,8 +201,7 @@ namespace CraftFromStorage
             // With the inventory closed or a chest open, only hovering a smelter's input shows it.
             if (!player.InPlaceMode() && (!InventoryGui.IsVisible() || InventoryGui.instance.m_currentContainer != null))
             {
-                bool hoveringSmelter = SmeltFlow.HoveredOreSwitchSmelter(player) != null;
-                return hoveringSmelter;
+                return SmeltFlow.HoveredOreSwitchSmelter(player) != null;
             }
 
             return true;
