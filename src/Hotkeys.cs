@@ -19,15 +19,15 @@ namespace ValheimMods.Shared {
 			AccessTools.TypeByName("RewiredExtensions.KeyUtils")?.GetMethod("KeyCodeToKeyboardPath");
 
 		public static bool Pressed(ConfigEntry<KeyboardShortcut> entry) {
-			KeyboardShortcut k = entry.Value;
+			KeyboardShortcut shortcut = entry.Value;
 			// A combo fires only on the frame the main key goes down; holding the key never
 			// repeats it.
-			if (k.MainKey == KeyCode.None || !ZInput.GetKeyDown(k.MainKey)) return false;
-			List<KeyCode> modifiers = k.Modifiers.ToList();
+			if (shortcut.MainKey == KeyCode.None || !ZInput.GetKeyDown(shortcut.MainKey)) return false;
+			List<KeyCode> modifiers = shortcut.Modifiers.ToList();
 			if (modifiers.Any(key => !ZInput.GetKey(key))) return false; // missing a required one
 			// Extra modifiers that are held but not listed reject the combo, so Ctrl+K never sets
 			// off a plain K binding; the main key itself is no extra.
-			return !ModifierKeys.Any(key => key != k.MainKey && !modifiers.Contains(key) && ZInput.GetKey(key)); // unlisted extra
+			return !ModifierKeys.Any(key => key != shortcut.MainKey && !modifiers.Contains(key) && ZInput.GetKey(key)); // unlisted extra
 		}
 
 		public static bool IsBoundToUse(KeyCode key) {
@@ -52,6 +52,6 @@ namespace ValheimMods.Shared {
 		// Any input UI is open?
 		public static bool IsTyping()
 			=> Console.IsVisible() || TextInput.IsVisible() || Menu.IsVisible()
-			|| Minimap.InTextInput() || (bool)Chat.instance && Chat.instance.HasFocus();
+			|| Minimap.InTextInput() || Chat.instance && Chat.instance.HasFocus();
 	}
 }
