@@ -171,8 +171,8 @@ namespace CraftFromStorage
             {
                 return false;
             }
-            object storeInst = s_get.Invoke(null, new object[] { inventory });
-            return (bool)s_isSlotBlocked.Invoke(storeInst, new object[] { slot });
+            object block = s_get.Invoke(null, new object[] { inventory });
+            return (bool)s_isSlotBlocked.Invoke(block, new object[] { slot });
         }
 
         /// <summary>
@@ -185,8 +185,8 @@ namespace CraftFromStorage
             {
                 return;
             }
-            object storeInst = s_get.Invoke(null, new object[] { inventory });
-            s_releaseSlot.Invoke(storeInst, new object[] { slot });
+            object block = s_get.Invoke(null, new object[] { inventory });
+            s_releaseSlot.Invoke(block, new object[] { slot });
         }
     }
 }
