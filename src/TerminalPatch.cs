@@ -54,10 +54,9 @@ internal static class TerminalPatch
         IReadOnlyList<Container> chests = StorageNetwork.Candidates;
         foreach (Container chest in chests) Add(chest.GetInventory());
         Add(player.GetInventory());
-        // kinds is the sum of all stack sizes, printed as the item count; totals.Count gives the
-        // number of distinct keys.
-        int kinds = totals.Sum(kv => kv.Value);
-        string line = $"Storage audit: {chests.Count} chests in reach + your inventory: {kinds} items, {totals.Count} kinds";
+        // items is the sum of all stack sizes; totals.Count gives the number of distinct keys.
+        int items = totals.Sum(kv => kv.Value);
+        string line = $"Storage audit: {chests.Count} chests in reach + your inventory: {items} items, {totals.Count} kinds";
         // The terminal gets only the summary line; the per-item list goes to the log.
         if (terminal) terminal.AddString($"{line} (full list in BepInEx/CraftFromStorage.log)");
         StorageLog.Write($"AUDIT {line}");
