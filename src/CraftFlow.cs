@@ -168,8 +168,8 @@ namespace CraftFromStorage
         /// in DoCrafting with RemoveWithStorage, so any part of the cost not carried is taken from
         /// chests.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<CodeInstruction>
-            Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+        private static IEnumerable<CodeInstruction>
+            Transpiler(IEnumerable<CodeInstruction> instructions)
             => Hooks.ReplaceCalls(instructions, Hooks.RemoveItemByName,
                 Hooks.Self(nameof(Hooks.RemoveWithStorage)), 1, "InventoryGui.DoCrafting");
     }
