@@ -14,7 +14,7 @@ namespace CraftFromStorage
     /// Soft dependencies make this plugin load after those add-ons when they are present without
     /// requiring them; the incompatibility attribute stops it loading alongside the named plugin.
     /// </summary>
-    [BepInPlugin("ralletro.CraftFromStorage", "CraftFromStorage", "1.0.1")]
+    [BepInPlugin("ralletro.CraftFromStorage", ValheimMods.Shared.ModInfo.Name, ValheimMods.Shared.ModInfo.Version)]
     [BepInDependency(MucHealth.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(EpicLootCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInIncompatibility("toxo.craftfromchests")]
